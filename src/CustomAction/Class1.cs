@@ -171,6 +171,7 @@ namespace garralor
             string msiLocation = System.Reflection.Assembly.GetExecutingAssembly().CodeBase;
 
             key.SetValue("Installer", msiLocation);
+            removeTempFiles(session);
 
             return ActionResult.Success;
         }

@@ -22,6 +22,12 @@ namespace garralor
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             Environment.SetEnvironmentVariable("MONO_EVENTLOG_TYPE", "local:" + Path.Combine(Root, "eventlog"));
 
+            // stubs/bin holds the stand-ins for pnputil.exe and powershell.exe
+            string dir = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(dir, "stubs", "bin")))
+                dir = Path.GetDirectoryName(dir);
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(dir, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
+
             // ProgramFiles and Windows are "" on Mono: their folders are made here
             Directory.CreateDirectory(Root);
             Environment.CurrentDirectory = Root;
