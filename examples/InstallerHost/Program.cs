@@ -12,11 +12,10 @@ namespace garralor
         public static int Main(string[] args)
         {
             Session session = Session.FromHandle((IntPtr)1, false);
-            foreach (string property in args)
+            for (int i = 1; i < args.Length; i++)
             {
-                int equals = property.IndexOf('=');
-                if (equals > 0)
-                    session[property.Substring(0, equals)] = property.Substring(equals + 1);
+                int equals = args[i].IndexOf('=');
+                session[args[i].Substring(0, equals)] = args[i].Substring(equals + 1);
             }
 
             // the package's unpack folder, its install folder and Windows' driver folder
