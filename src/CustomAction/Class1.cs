@@ -134,7 +134,7 @@ namespace garralor
             if (incUwpAppVar != null)
             {
                 string[] tokens = incUwpAppVar.Split('=');
-                if(tokens[1] == "1") incUwpApp = true;
+                if(tokens.Length > 1 && tokens[1] == "1") incUwpApp = true;
             }
 
             //=== Include Bundle Shortcut ===
@@ -152,7 +152,7 @@ namespace garralor
             if (incUwpAppShortcutVar != null)
             {
                 string[] tokens = incUwpAppShortcutVar.Split('=');
-                if (tokens[1] == "1") incUwpAppShortcut = true;
+                if (tokens.Length > 1 && tokens[1] == "1") incUwpAppShortcut = true;
             }
 
             if (incUwpApp)

@@ -46,6 +46,12 @@ namespace garralor
             Installer.Reset();
             Assert.Equal(0, Installer.Run("PostInstallAction", "IncUwpAppAction=IncUwpApp=0", "IncUwpAppShortcutAction=IncUwpAppShortcut=1"));
             Assert.DoesNotContain(Installer.Entries(), e => e.Message.Contains("Install UWP app"));
+
+            // unset properties read as "": no app, and the action still finishes
+            Installer.Reset();
+            Assert.Equal(0, Installer.Run("PostInstallAction", "IncUwpAppAction=", "IncUwpAppShortcutAction="));
+            Assert.False(Directory.Exists(Installer.UnpackFolder));
+            Assert.DoesNotContain(Installer.Entries(), e => e.Message.Contains("Install UWP app"));
         }
 
         [Fact]
