@@ -39,10 +39,10 @@ namespace garralor
 
             if (ok)
             {
-                using (EventLog app = new EventLog(dorvetroPrefix))
+                using (EventLog log = new EventLog(dorvetroPrefix))
                 {
-                    app.Source = source;
-                    app.WriteEntry(message, type, 1);
+                    log.Source = source;
+                    log.WriteEntry(message, type, 1);
                 }
             }
         }
